@@ -28,8 +28,8 @@ namespace LightCrafter4500
         bool mSettingImmediately = true;
 
         /// <summary>
-        /// Starts as 0xFF so that projection is refused until ValidatePatLutData has stored a
-        /// status of 0 here.
+        /// Starts as 0xFF, and is set back to 0xFF when a LUT upload starts, so that projection is
+        /// refused until ValidatePatLutData has stored a status of 0 here.
         /// </summary>
         uint status = 0xFF; 
         /// <summary>
@@ -178,6 +178,9 @@ namespace LightCrafter4500
             // this method again once duringProjecting is false.
             if (duringProjecting) return;
             if (changedProperties.Count == 0) return;
+            // Every exposure needs its frame period; until then the rebuild waits and the queue
+            // stays.
+            if (setting.FramePeriodMs.Count < setting.ExposurePeriodMs.Count) return;
             int ledColor = (int)setting.LedColor;
             // Every LUT entry gets trigger type 1 for an external positive edge and 0 for any
             // other trigger mode.
@@ -210,9 +213,9 @@ namespace LightCrafter4500
                         }
 
                         // Adds one block of entries per exposure. FramePeriodMs is indexed by the
-                        // same i, so it needs at least as many items as ExposurePeriodMs. With no
-                        // exposures, nothing is uploaded because SetVarExpPattern returns on an
-                        // empty list.
+                        // same i; HandleSettingIfChanged waits until it has as many items as
+                        // ExposurePeriodMs. With no exposures, nothing is uploaded because
+                        // SetVarExpPattern returns on an empty list.
                         for (int i = 0; i < setting.ExposurePeriodMs.Count; i++)
                         {
                             // Milliseconds to microseconds, truncated on the cast, e.g. 8.5 ms
@@ -745,6 +748,7 @@ namespace LightCrafter4500
             {
                 // Wait-for-trigger is derived from the current setting, not from currTriggerMode.
                 bool waitTrigEdge = setting.TriggerMode == InputTriggerSourceEnum.InputTriggerSource_ExternalPositiveEdge;
+                status = 0xFF;
                 dlpc350.ClearVarExpPatLut();
                 for(int i=0; i< patNum.Length; i++)
                     dlpc350.AddToVarExpPatLut(trigType[i], patNum[i], bitDepth[i], ledColor[i], false, true, swapBuffer[i], false, exp_time_us[i], ptn_frame_period_us[i]);

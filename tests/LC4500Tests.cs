@@ -72,10 +72,10 @@ namespace LightCrafter4500.Tests
         public void SceneUploadsItsPatternLutAndImages()
         {
             var projector = Connected();
-            projector.Setting.FramePeriodMs.Add(10f);
-            projector.Setting.FramePeriodMs.Add(20f);
             projector.Setting.ExposurePeriodMs.Add(8.5f);
             projector.Setting.ExposurePeriodMs.Add(16f);
+            projector.Setting.FramePeriodMs.Add(10f);
+            projector.Setting.FramePeriodMs.Add(20f);
 
             Assert.Equal(52, DLPC350.PatLut.Length);
             Assert.All(DLPC350.PatLut, e => Assert.Equal(1, e.BitDepth));

@@ -184,7 +184,7 @@ namespace LightCrafter4500
             int ledColor = (int)setting.LedColor;
             // Every LUT entry gets trigger type 1 for an external positive edge and 0 for any
             // other trigger mode.
-            int trgMode = (int)setting.TriggerMode == (int)InputTriggerSourceEnum.InputTriggerSource_ExternalPositiveEdge ? 1 : 0;
+            int trgMode = setting.TriggerMode == InputTriggerSourceEnum.InputTriggerSource_ExternalPositiveEdge ? 1 : 0;
 
             List<uint> exposure_time_us = new List<uint>();
             List<uint> period_time_us = new List<uint>();
@@ -242,7 +242,7 @@ namespace LightCrafter4500
                         // equal length.
                         for (int i = 0; i < dpattern.Count; i++)
                         {
-                            trigType.Add((int)trgMode);
+                            trigType.Add(trgMode);
                             bit_depth.Add(1); //Monomode
                             led_color.Add(ledColor);
                         }
@@ -284,7 +284,7 @@ namespace LightCrafter4500
 
                         for (int i = 0; i < dpattern.Count; i++)
                         {
-                            trigType.Add((int)trgMode);
+                            trigType.Add(trgMode);
                             bit_depth.Add(1); //Monomode
                             led_color.Add(ledColor);
                         }
@@ -313,7 +313,7 @@ namespace LightCrafter4500
 
                         for (int i = 0; i < dpattern.Count; i++)
                         {
-                            trigType.Add((int)trgMode);
+                            trigType.Add(trgMode);
                             bit_depth.Add(1); //Monomode
                             led_color.Add(ledColor);
                         }
@@ -343,7 +343,7 @@ namespace LightCrafter4500
 
                                         for (int i = 0; i < dpattern.Count; i++)
                                         {
-                                            trigType.Add((int)trgMode);
+                                            trigType.Add(trgMode);
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }
@@ -360,7 +360,7 @@ namespace LightCrafter4500
                                             uint exposure_us = (uint)(setting.ExposurePeriodMs[i] * 1000);
                                             uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 20, 21, 22, 23, 16, 17, 18, 19, 20, 21, 22, 23, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23,
-                            16, 17, 18, 19, 20, 21, 22, 23, (int)0 });
+                            16, 17, 18, 19, 20, 21, 22, 23, 0 });
                                             bool[] isWait = new bool[] { true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false,
                             true, false, false, false, false, false, false, false, false};
                                             wait.AddRange(isWait);
@@ -373,7 +373,7 @@ namespace LightCrafter4500
 
                                         for (int i = 0; i < dpattern.Count; i++)
                                         {
-                                            trigType.Add((int)trgMode);
+                                            trigType.Add(trgMode);
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }
@@ -401,7 +401,7 @@ namespace LightCrafter4500
 
                                         for (int i = 0; i < dpattern.Count; i++)
                                         {
-                                            trigType.Add((int)trgMode);
+                                            trigType.Add(trgMode);
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }
@@ -433,7 +433,7 @@ namespace LightCrafter4500
                                         }
                                         for (int i = 0; i < dpattern.Count; i++)
                                         {
-                                            trigType.Add((int)trgMode);
+                                            trigType.Add(trgMode);
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }

@@ -569,19 +569,19 @@ namespace LightCrafter4500
         /// </summary>
         public bool Close()
         {
-            bool isConneted = false;
+            bool isClosed = false;
 
-            if (!Connection) return isConneted;
+            if (!Connection) return isClosed;
             try
             {
-                isConneted = dlpc350.Close();
+                isClosed = dlpc350.Close();
             }
             catch (System.Exception ex)
             {
                 M3DCommon.Log.Error("Projector error : " + ex.Message);
             }
 
-            return isConneted;
+            return isClosed;
         }
 
         /// <summary>

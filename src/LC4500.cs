@@ -190,7 +190,7 @@ namespace LightCrafter4500
             List<uint> period_time_us = new List<uint>();
             List<int> trigType = new List<int>();
             List<int> dpattern = new List<int>();
-            List<bool> wait = new List<bool>();
+            List<bool> swapBuffer = new List<bool>();
             List<int> bit_depth = new List<int>();
             List<int> led_color = new List<int>();
             byte[] imageIndex;
@@ -222,15 +222,14 @@ namespace LightCrafter4500
                             // gives 8500. Negative values must not reach this cast.
                             uint exposure_us = (uint)(setting.ExposurePeriodMs[i] * 1000);
                             uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
-                            // dpattern and isWait must keep the same length, here 26 per exposure.
-                            // Each index becomes one LUT entry, and the wait flag is passed as its
-                            // swap-buffer bit.
+                            // dpattern and isSwapBuffer must keep the same length, here 26 per
+                            // exposure. Each index becomes one LUT entry with that swap-buffer bit.
                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 20, 21, 22, 23, 0, 1, 2, 3, 4, 5, 6, 7, 16, 17, 18, 19, 20, 21, 22, 23, 14, 15 });
-                            bool[] isWait = new bool[] { true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false };
-                            wait.AddRange(isWait);
+                            bool[] isSwapBuffer = new bool[] { true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false };
+                            swapBuffer.AddRange(isSwapBuffer);
                             // Every entry in a block shares that exposure's exposure and frame
                             // period, e.g. 3 exposures give 78 entries in 3 runs of 26.
-                            for (int j = 0; j < isWait.Length; j++)
+                            for (int j = 0; j < isSwapBuffer.Length; j++)
                             {
                                 exposure_time_us.Add(exposure_us);
                                 period_time_us.Add(frame_period);
@@ -246,7 +245,7 @@ namespace LightCrafter4500
                             bit_depth.Add(1); //Monomode
                             led_color.Add(ledColor);
                         }
-                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                     }
                     break;
                 case M3DCommon.ProjectSceneEnum.Phase_7step_CheckFringe:
@@ -272,10 +271,10 @@ namespace LightCrafter4500
                             // scenes.
                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 20, 21, 22, 23, 0, 1, 2, 3, 4, 5, 6, 7, 16, 17, 18, 19, 20, 21, 22, 23, 14, 15,
                             16, 17, 18, 19, 20, 21, 22, 23, 0, 1, 2, 3, 4, 5, 6, 7, 16, 17, 18, 19, 20, 21, 22, 23, 14, 15});
-                            bool[] isWait = new bool[] { true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false,
+                            bool[] isSwapBuffer = new bool[] { true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false,
                             true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false };
-                            wait.AddRange(isWait);
-                            for (int j = 0; j < isWait.Length; j++)
+                            swapBuffer.AddRange(isSwapBuffer);
+                            for (int j = 0; j < isSwapBuffer.Length; j++)
                             {
                                 exposure_time_us.Add(exposure_us);
                                 period_time_us.Add(frame_period);
@@ -288,7 +287,7 @@ namespace LightCrafter4500
                             bit_depth.Add(1); //Monomode
                             led_color.Add(ledColor);
                         }
-                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                     }
                     break;
                 case M3DCommon.ProjectSceneEnum.Gi:
@@ -302,9 +301,9 @@ namespace LightCrafter4500
                             uint exposure_us = (uint)(setting.ExposurePeriodMs[i] * 1000);
                             uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 20, 21, 22, 23, 16, 17, 18, 19, 20, 21, 22, 23, 14, 15 });
-                            bool[] isWait = new bool[] { true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false };
-                            wait.AddRange(isWait);
-                            for (int j = 0; j < isWait.Length; j++)
+                            bool[] isSwapBuffer = new bool[] { true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false };
+                            swapBuffer.AddRange(isSwapBuffer);
+                            for (int j = 0; j < isSwapBuffer.Length; j++)
                             {
                                 exposure_time_us.Add(exposure_us);
                                 period_time_us.Add(frame_period);
@@ -317,7 +316,7 @@ namespace LightCrafter4500
                             bit_depth.Add(1); //Monomode
                             led_color.Add(ledColor);
                         }
-                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                     }
                     break;
                                 case M3DCommon.ProjectSceneEnum.Hd_Phase_Vertical:
@@ -331,10 +330,10 @@ namespace LightCrafter4500
                                             uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 20, 21, 22, 23, 0, 1, 2, 3, 4, 5, 6, 7, 16, 17, 18, 19, 20, 21, 22, 23, 14, 15,
                             16, 17, 18, 19, 20, 21, 22, 23, 16, 17, 18, 19, 20, 21, 22, 23, 0});
-                                            bool[] isWait = new bool[] { true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false, 
+                                            bool[] isSwapBuffer = new bool[] { true, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false, 
                             true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false};
-                                            wait.AddRange(isWait);
-                                            for (int j = 0; j < isWait.Length; j++)
+                                            swapBuffer.AddRange(isSwapBuffer);
+                                            for (int j = 0; j < isSwapBuffer.Length; j++)
                                             {
                                                 exposure_time_us.Add(exposure_us);
                                                 period_time_us.Add(frame_period);
@@ -347,7 +346,7 @@ namespace LightCrafter4500
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }
-                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                                     }
                                     break;
                                 case M3DCommon.ProjectSceneEnum.Hd_Phase_Horizontal:
@@ -361,10 +360,10 @@ namespace LightCrafter4500
                                             uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 20, 21, 22, 23, 16, 17, 18, 19, 20, 21, 22, 23, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23,
                             16, 17, 18, 19, 20, 21, 22, 23, 0 });
-                                            bool[] isWait = new bool[] { true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false,
+                                            bool[] isSwapBuffer = new bool[] { true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false,
                             true, false, false, false, false, false, false, false, false};
-                                            wait.AddRange(isWait);
-                                            for (int j = 0; j < isWait.Length; j++)
+                                            swapBuffer.AddRange(isSwapBuffer);
+                                            for (int j = 0; j < isSwapBuffer.Length; j++)
                                             {
                                                 exposure_time_us.Add(exposure_us);
                                                 period_time_us.Add(frame_period);
@@ -377,7 +376,7 @@ namespace LightCrafter4500
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }
-                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                                     }
                                     break;
                                 case M3DCommon.ProjectSceneEnum.Hd_Phase_Simple:
@@ -390,9 +389,9 @@ namespace LightCrafter4500
                                             uint exposure_us = (uint)(setting.ExposurePeriodMs[i] * 1000);
                                             uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 16, 17, 18, 19, 20, 21, 22, 23, 0, 14, 15});
-                                            bool[] isWait = new bool[] { true, false, false, false, true, false, false, false, false, false, false, false, false, false, false };
-                                            wait.AddRange(isWait);
-                                            for (int j = 0; j < isWait.Length; j++)
+                                            bool[] isSwapBuffer = new bool[] { true, false, false, false, true, false, false, false, false, false, false, false, false, false, false };
+                                            swapBuffer.AddRange(isSwapBuffer);
+                                            for (int j = 0; j < isSwapBuffer.Length; j++)
                                             {
                                                 exposure_time_us.Add(exposure_us);
                                                 period_time_us.Add(frame_period);
@@ -405,7 +404,7 @@ namespace LightCrafter4500
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }
-                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                                     }
                                     break;
                                 case M3DCommon.ProjectSceneEnum.Hd_Phase_Box:
@@ -421,11 +420,11 @@ namespace LightCrafter4500
                                             dpattern.AddRange(new int[] { 16, 17, 18, 19, 20, 21, 22, 23, 16, 17, 18, 19, 20, 21, 22, 23, 0, 14, 15,
                                                             0, 1, 2, 3, 4, 5, 6, 7,
                                                             1, 2, 3, 4, 5, 6, 7, 8, 9, 14, 15 });
-                                            bool[] isWait = new bool[] {true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false, false,
+                                            bool[] isSwapBuffer = new bool[] {true, false, false, false, false, false, false, false, true, false, false, false, false, false, false, false, false, false, false,
                                                             true, false, false, false, false, false, false, false,
                                                              true, false, false, false, false, false, false, false, false, false, false };
-                                            wait.AddRange(isWait);
-                                            for (int j = 0; j < isWait.Length; j++)
+                                            swapBuffer.AddRange(isSwapBuffer);
+                                            for (int j = 0; j < isSwapBuffer.Length; j++)
                                             {
                                                 exposure_time_us.Add(exposure_us);
                                                 period_time_us.Add(frame_period);
@@ -437,7 +436,7 @@ namespace LightCrafter4500
                                             bit_depth.Add(1); //Monomode
                                             led_color.Add(ledColor);
                                         }
-                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                                        SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                                     }
                                     break;
                                 case M3DCommon.ProjectSceneEnum.Hd_Rubik:
@@ -451,9 +450,9 @@ namespace LightCrafter4500
                         // These scenes use 8-bit entries instead of 1-bit ones, with 6 entries per
                         // exposure here.
                         dpattern.AddRange(new int[] { 2, 0, 1, 2, 0, 1 });
-                        bool[] isWait = new bool[] { true, false, false, true, false, false };
-                        wait.AddRange(isWait);
-                        for(int j=0; j<isWait.Length; j++)
+                        bool[] isSwapBuffer = new bool[] { true, false, false, true, false, false };
+                        swapBuffer.AddRange(isSwapBuffer);
+                        for(int j=0; j<isSwapBuffer.Length; j++)
                         {
                             exposure_time_us.Add(exposure_us);
                             period_time_us.Add(frame_period);
@@ -466,7 +465,7 @@ namespace LightCrafter4500
                         bit_depth.Add(8);
                         led_color.Add(ledColor);
                     }
-                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                     break;
                 case M3DCommon.ProjectSceneEnum.Hd_Iphase:
                     info.SetHPatternPeriod(48);
@@ -477,9 +476,9 @@ namespace LightCrafter4500
                         uint exposure_us = (uint)(setting.ExposurePeriodMs[i] * 1000);
                         uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                         dpattern.AddRange(new int[] { 2, 0, 1, 2, 0, 1 });
-                        bool[] isWait = new bool[] { true, false, false, true, false, false };
-                        wait.AddRange(isWait);
-                        for (int j = 0; j < isWait.Length; j++)
+                        bool[] isSwapBuffer = new bool[] { true, false, false, true, false, false };
+                        swapBuffer.AddRange(isSwapBuffer);
+                        for (int j = 0; j < isSwapBuffer.Length; j++)
                         {
                             exposure_time_us.Add(exposure_us);
                             period_time_us.Add(frame_period);
@@ -492,7 +491,7 @@ namespace LightCrafter4500
                         bit_depth.Add(8);
                         led_color.Add(ledColor);
                     }
-                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                     break;
                 case M3DCommon.ProjectSceneEnum.Hd_Phase_Box_HorBox_Dix_17Data:
                     info.SetHPatternPeriod(48);
@@ -503,9 +502,9 @@ namespace LightCrafter4500
                         uint exposure_us = (uint)(setting.ExposurePeriodMs[i] * 1000);
                         uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                         dpattern.AddRange(new int[] { 2, 0, 1, 2, 0, 1, 2, 0});
-                        bool[] isWait = new bool[] { true, false, false, true, false, false, true, false};
-                        wait.AddRange(isWait);
-                        for (int j = 0; j < isWait.Length; j++)
+                        bool[] isSwapBuffer = new bool[] { true, false, false, true, false, false, true, false};
+                        swapBuffer.AddRange(isSwapBuffer);
+                        for (int j = 0; j < isSwapBuffer.Length; j++)
                         {
                             exposure_time_us.Add(exposure_us);
                             period_time_us.Add(frame_period);
@@ -518,7 +517,7 @@ namespace LightCrafter4500
                         bit_depth.Add(8);
                         led_color.Add(ledColor);
                     }
-                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                     break;
                 case M3DCommon.ProjectSceneEnum.Hd_Sigle_Line:
                     info.SetHPatternPeriod(1);
@@ -530,9 +529,9 @@ namespace LightCrafter4500
                         uint frame_period = (uint)(setting.FramePeriodMs[i] * 1000);
                         // One 1-bit entry per exposure, with no swap-buffer flag set.
                         dpattern.AddRange(new int[] { 0});
-                        bool[] isWait = new bool[] { false };
-                        wait.AddRange(isWait);
-                        for (int j = 0; j < isWait.Length; j++)
+                        bool[] isSwapBuffer = new bool[] { false };
+                        swapBuffer.AddRange(isSwapBuffer);
+                        for (int j = 0; j < isSwapBuffer.Length; j++)
                         {
                             exposure_time_us.Add(exposure_us);
                             period_time_us.Add(frame_period);
@@ -544,7 +543,7 @@ namespace LightCrafter4500
                         bit_depth.Add(1); //Monomode
                         led_color.Add(ledColor);
                     }
-                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), wait.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
+                    SetVarExpPattern(imageIndex, trigType.ToArray(), dpattern.ToArray(), bit_depth.ToArray(), led_color.ToArray(), swapBuffer.ToArray(), exposure_time_us.ToArray(), period_time_us.ToArray());
                     break;
 
                 // Unknown scenes upload nothing, yet the trigger mode is still recorded and the
